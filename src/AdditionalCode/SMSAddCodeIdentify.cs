@@ -1,0 +1,44 @@
+using System;
+using System.Xml;
+
+using VALRELIO.Services.Identification.Server.Identify;
+using VALRELIO.Services.Identification.User;
+
+using VALRELIO.Services.ESignature.Client;
+using VALRELIO.Services.ESignature.Model;
+
+namespace VALRELIO.Services.Identification.Server.Provider.AdditionalCode
+{
+    /// <summary>
+    /// 短信验证码身份识别
+    /// </summary>
+    public class SMSAddCodeIdentify : IAdditionalCodeProvider
+    {
+        public AddCodeObject GenerateAdditionalCode(IUserData user, string tag)
+        {
+            AddCodeObject result = new AddCodeObject();
+            result.AddCode = "11111";
+            result.CodeIndex = "22222222";
+            return result;
+        }
+
+        public bool ValidateAdditionalCode(AddCodeObject addCodeInfo)
+        {
+            return true;
+        }
+
+        public void DropAdditionalCode(string codeIndex)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void ProcessXmlNodeAndGenerateAdditionalCode(XmlNode tempAddCodeInputNode, IUserData user, string step, string sessionID, int langID, string clientTag)
+        {
+
+        }
+
+        public void ProcessGetAddCodeImageStream(System.Web.HttpContext context)
+        {
+        }
+    }
+}

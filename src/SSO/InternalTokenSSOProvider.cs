@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using VALRELIO.Services.Identification.Server.Identify;
+using VALRELIO.Services.Identification.Server.Manager;
+using System.Web;
+using VALRELIO.Services.Identification.Encode;
+using VALRELIO.Services.Identification.User;
+using VALRELIO.Runtime.Common.Crypto;
+using System.Runtime.Caching;
+
+
+namespace VALRELIO.Services.Identification.Server.Provider.SSO
+{
+    public class InternalTokenSSOProvider : ISSOProvider
+    {
+        private const string _myPublicKey = "<RSAKeyValue><Modulus>8yr0G+0OB99OlkXCTG2myTbzWdTTDCoVhAT7qNZpz5sFZwOYm9IpoMb/PvPK+oyOBq8EGuHDflS2ZTclD3gocNh5bzsuuHZOsflwbYU6H9lWGPrBNf+OQlou8D8RrDcNWjAidJN7V/Fom8sIYztpFyTHoFUkPnwCoxnk9BVfiK8=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        private const string _myPrivateKey = "RSA_PRIVATE_KEY_XML_PLACEHOLDER";
+
+        private const string _myParamName = "ssoParam";
+
+        private const int _ssoParamTimeout = 1; //分钟，确保每个ssoParam在一分钟后會被清除
+
+        private void _addSsoParamCache(string ssoParamValue)
+        {
+
+            CacheItemPolicy policy = new CacheItemPolicy();
+            policy.AbsoluteExpiration = new DateTimeOffset(DateTime.Now.AddMinutes(_ssoParamTimeout));//指定过期时间
+            MemoryCache.Default.Add(new CacheItem(ssoParamValue, ssoParamValue), policy);
+        }
+
+        private bool _ssoParamExistsInCache(string ssoParamValue)
+        {
+            var result = MemoryCache.Default.Contains(ssoParamValue);
+
+            if (result)
+            {
+                MemoryCache.Default.Remove(ssoParamValue);
+            }
+            return result;
+        }
+
+        private string _encrypt(string token)
+        {
+            var param = RSA.RSAEncryptLongString2(token, _myPublicKey, _ssoParamTimeout);
+            _addSsoParamCache(param);
+            return param;
+        }
+
+        private string _decrypt(string cipherText,ref bool existsInCache)
+        {
+            var cipherText2 = cipherText.Replace(" ", "+");
+            existsInCache = _ssoParamExistsInCache(cipherText2);
+            var decryptString = RSA.RSADecryptLongString2(cipherText2, _myPrivateKey);
+            return decryptString;
+        }
+
+        public IServerProcessResult ProcessCommonRequest(Dictionary<string,string> requestParameters)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IServerProcessResult ProcessHttpRequest(HttpRequest request, HttpResponse response)
+        {
+            var result = new ServerIdentifyStepResult()
+                {
+                    Success = false,
+                    ErrorCode = string.Empty,
+                };
+
+            var ssoParam = request[_myParamName];
+            if (string.IsNullOrEmpty(ssoParam))
+            {
+                result.ErrorMessage = "未提供 SSO 凭证";
+                return result;
+            }
+
+            var tokenID = "";
+            try
+            {
+                var decryptedSsoParam = false;
+                tokenID = _decrypt(ssoParam,ref decryptedSsoParam);
+                if (!decryptedSsoParam)
+                {
+                    result.ErrorMessage = "SSO 凭证已失效";
+                    return result;
+                }
+            }
+            catch (Exception ex)
+            {
+                result.ErrorMessage = "无法解析 SSO 凭证:"+ex.Message;
+                return result;
+            }
+
+            if (!string.IsNullOrEmpty(tokenID))
+            {
+
+                if (ServerManager.ActiveTokens.Contains(tokenID))
+                {
+                        var masterToken = ServerManager.ActiveTokens[tokenID] as IUserToken;
+                        result.Success = true;
+                        result.ResultUser = masterToken as IUserData;
+                        result.TicketString =  (RequestProcessor.MakeNewIdentifiedUserTicketStub(masterToken as IUserData,
+                                                                                   masterToken.MasterTokenID)
+                                                  as IUserToken).TicketString;
+                }
+                else
+                {
+                    result.ErrorMessage = "Token 无效";
+                    return result;
+                }
+            }
+            else
+            {
+                result.ErrorMessage = "未提供 Token 数据";
+                return result;
+            }
+
+            return result;
+        }
+
+        public string TokenToSSOUrlParameters(string tokenID)
+        {
+            //注：只需要返回GET方式传递的特殊参数部分，并且需要正确地url编码
+            if (ServerManager.ActiveTokens.ContainsKey(tokenID))
+            {
+                var param = _encrypt(tokenID);
+
+                return string.Format("{0}={1}", _myParamName, param);
+            }
+            else
+            {
+                return string.Empty;
+            }
+        }
+
+    }
+}

@@ -1,0 +1,250 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using VALRELIO.Services.Identification.User;
+using VALRELIO.Services.Identification.Token;
+using VALRELIO.Services.Identification.Server.Manager;
+using VALRELIO.Services.Identification.Server.Identify;
+using System.Web;
+using VALRELIO.Services.Identification.IdException;
+
+
+namespace VALRELIO.Services.Identification.Server.Provider.SSO
+{
+    public class WindowsAuthSSOProvider : ISSOProvider
+    {
+        private const string _privateKey = "RSA_PRIVATE_KEY_XML_PLACEHOLDER";
+        private const string _publicKey = "<RSAKeyValue><Modulus>v/l3IeJGDGQnEJt1KTI7tW3tJ6XBF+dMP3CxDmb+N4vo4w3Eyn6E67NZEeoNd7iV8KlTn1wIRJOxptj2cSvI95Ng6HL8fI+Y/0mdFGOA6ZIkSF5lrccaQTX0v07c47teHgkQ4f6oWZ42xNBr/uS28sxeVtZKA8ovdQbr5dIfo7c=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        public IServerProcessResult ProcessCommonRequest(Dictionary<string,string> requestParameters)
+        {
+            throw new NotSupportedException();
+        }
+
+        private static byte[] _hexStr2ByteArr(string strIn)
+        {
+
+            char[] achrTemp = strIn.ToCharArray();
+            int byteLen = achrTemp.Length;
+
+            byte[] result = new byte[byteLen / 2];
+
+            for (int i = 0; i < byteLen; i += 2)
+            {
+                String strTemp = new String(achrTemp, i, 2);
+
+                int intValue = i / 2;
+
+                result[intValue] = byte.Parse(strTemp, System.Globalization.NumberStyles.HexNumber);
+            }
+
+            return result;
+        }
+
+        private string _dectyptString(string S)
+        {
+            try
+            {
+                System.Security.Cryptography.RSACryptoServiceProvider RSA = new System.Security.Cryptography.RSACryptoServiceProvider();
+
+
+                byte[] cipherbytes = _hexStr2ByteArr(S);
+
+                RSA.FromXmlString(_privateKey);
+                byte[] plainbytes = RSA.Decrypt(cipherbytes, false);
+
+                return System.Text.Encoding.UTF8.GetString(plainbytes);
+            }
+            catch (Exception ex)
+            {
+                throw new IdServerException("000006$WINDOWSAD_FAILURE",ex);
+            }
+        }
+
+        private string _enctyptString(string S)
+        {
+
+            System.Security.Cryptography.RSACryptoServiceProvider RSA = new System.Security.Cryptography.RSACryptoServiceProvider();
+
+            RSA.FromXmlString(_publicKey); //加载公钥
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(S); //待加密字符 在加编码时使用的是哪种编码格式，在解码时就要使用相应的编码格式
+
+            byte[] cipherbytes = RSA.Encrypt(data, false); //加密
+            string cipherstring = "";
+            for (int i = 0; i < cipherbytes.Length; i++)
+            {
+                cipherstring += string.Format("{0:X2}", cipherbytes[i]);
+            }
+
+            return cipherstring;
+        }
+
+        public string GetValrelioSSOWindowsAuthUserNameFromCookie(HttpRequest request, HttpResponse response)
+        {
+            HttpCookie authCookie = request.Cookies["VALRELIO_Identification_WinAuth"];
+            if (authCookie != null && !string.IsNullOrEmpty(authCookie.Value))
+            {
+                string rawValue = _dectyptString(authCookie.Value);
+                if (!string.IsNullOrEmpty(rawValue))
+                {
+                    string[] vals = rawValue.Split('\\');
+                    if (vals.Length >= 4) //appName\abTime\域名\用户名
+                    {
+                        DateTime dt = DateTime.Parse(vals[1]).AddSeconds(10);
+                        if (DateTime.Now > dt) //验证时间戳是否有效，如果超过10s，则认为无效
+                        {
+                            throw new IdServerException("000007$WINDOWSAD_COOKIE_FAILURE");
+                        }
+
+                        return vals[2] + "\\" + vals[3];
+                    }
+                    else
+                    {
+                        return null;
+                    }
+                }
+                else
+                {
+                    return null;
+                }
+            }
+            else
+            {
+                return null;
+            }
+
+        }
+
+        IServerProcessResult validateWindowsUser(string userNameAndDomain)
+        {
+            var result = new ServerIdentifyStepResult();
+
+            string userName = string.Empty;
+
+            if (userNameAndDomain.Contains('\\'))
+            {
+                var vals = userNameAndDomain.Split('\\');
+                if (vals.Length == 2)
+                {
+                    var providerType = "WindowsAuth";
+                    var providerObj = ServerManager.Providers.SSOProviderList[providerType];
+                    var domainName = providerObj.DomainName;
+                    if (domainName.Equals(vals[0], StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        userName = vals[1];
+                    }
+                    else
+                    {
+                        return null;
+                    }
+
+                    if (ServerManager.Config.UserCodeCaseInsensitive)
+                    {
+                        userName = userName.ToLower();
+                    }
+
+                    if (ServerManager.Users.Contains(userName))
+                    {
+                        var user = ServerManager.Users[userName] as IUserData;                        
+                        result.Success = true;
+                        result.Credential = userName;
+                        result.ResultUser = user;
+                    }
+                    else
+                    {
+                        //你已经登录了Windows域，但是在平台用户表里没有你登录Windows域的用户名
+
+                        result.ErrorMessage = string.Format("用户表中没有当前登录名 {0} 对应的用户。", userName);
+                    }
+
+                    return result;
+                }
+                else
+                {
+                    return null;
+                }
+            }
+            else
+            {
+                return null;
+            }
+
+        }
+
+        private bool _isForceWindowsAuth()
+        {
+            string providerType = "WindowsAuth";
+            var providerObj = ServerManager.Providers.SSOProviderList[providerType];
+            if (providerObj != null && providerObj.Enable && providerObj.IsForceWindowAuth)
+            {
+                return true;
+            }
+            return false;
+        }
+
+        public IServerProcessResult ProcessHttpRequest(HttpRequest request, HttpResponse response)
+        {
+            //检查Windows身份是否有效
+
+            string isFromWinAuthPage = request["WindowsAuthSso"] == null ? string.Empty : request["WindowsAuthSso"];
+            bool ssoForceWinAuth = (request["ssoForce"] == null ? string.Empty : request["ssoForce"]) == "1";
+            if (isFromWinAuthPage == "success")
+            {
+                var userDomain = this.GetValrelioSSOWindowsAuthUserNameFromCookie(request, response);
+                if (!string.IsNullOrEmpty(userDomain))
+                {
+                    var result = validateWindowsUser(userDomain);
+                    if (result != null)
+                    {
+                        return result;
+                    }
+                }
+            }
+            else if (isFromWinAuthPage == "fail")
+            {
+                //跳过Windows域认证失效之后的处理
+                if (!_isForceWindowsAuth())
+                {
+                    return null; //交由其他的SSO服务器去处理
+                }
+                return new ServerIdentifyStepResult { Success = false, ErrorMessage = "当前用户未登录到域，无法登录平台。" };
+            }
+            else
+            {
+                HttpCookie authCookie = request.Cookies["VALRELIO_Identification_WinAuth"];
+                if (authCookie != null)
+                {
+                    authCookie.Expires = DateTime.Today.AddDays(-1);
+                    response.Cookies.Add(authCookie);
+                }
+            }
+            if (HttpContext.Current.User.Identity.IsAuthenticated)
+            {
+                return validateWindowsUser(HttpContext.Current.User.Identity.Name);
+            }
+            else
+            {
+                if (_isForceWindowsAuth() || ssoForceWinAuth)
+                {
+                    string windowsAuthAddress = string.Format("Windows/WindowsAuth.aspx{0}", request.Url.Query);
+                    if (string.IsNullOrEmpty(request.QueryString["winAuthReturnUrl"]))
+                    {
+                        windowsAuthAddress += string.IsNullOrEmpty(request.Url.Query) ? "?" : "&";
+                        windowsAuthAddress += "winAuthReturnUrl=" + HttpUtility.UrlEncode(request.Url.LocalPath, Encoding.UTF8);
+                    }
+
+                    response.Redirect(windowsAuthAddress);
+                }
+                return null;
+            }
+
+        }
+
+        public string TokenToSSOUrlParameters(string token)
+        {
+            //注：只需要返回GET方式传递的特殊参数部分，并且需要正确地url编码
+            return "";
+        }
+    }
+}
