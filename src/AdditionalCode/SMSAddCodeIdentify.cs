@@ -4,9 +4,6 @@ using System.Xml;
 using VALRELIO.Services.Identification.Server.Identify;
 using VALRELIO.Services.Identification.User;
 
-using VALRELIO.Services.ESignature.Client;
-using VALRELIO.Services.ESignature.Model;
-
 namespace VALRELIO.Services.Identification.Server.Provider.AdditionalCode
 {
     /// <summary>

@@ -3,10 +3,8 @@ using VALRELIO.Services.Identification.Server.Identify;
 using VALRELIO.Services.ESignature.Core.Client;
 using System.Xml;
 using VALRELIO.Services.Identification.Server.Manager;
-using VALRELIO.Runtime.GSql.NucleusDb;
 using VALRELIO.Services.Identification.IdException;
 using VALRELIO.Services.Identification.User;
-using VALRELIO.Services.Identification.Server.Manager.DataManagement;
 using VALRELIO.Services.ESignature.Core.Server;
 using System.Runtime.Caching;
 

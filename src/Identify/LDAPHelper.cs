@@ -52,7 +52,6 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                 deSearch.SearchRoot = directoryEntry;
                 deSearch.Filter = "(sAMAccountName=" + escapeFilterValue(userName) + ")";
                 deSearch.PropertiesToLoad.Add("cn");
-                deSearch.Asynchronous = false;
                 deSearch.CacheResults = false;
                 deSearch.SearchScope = SearchScope.Subtree;
 
@@ -99,7 +98,6 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                 deSearch.SearchRoot = directoryEntry;
                 deSearch.Filter = string.Format("(&(objectClass={0})({1}={2}))", userObjectClass, userNameProperty, escapeFilterValue(userName));
                 deSearch.PropertiesToLoad.Add("cn");
-                deSearch.Asynchronous = false;
                 deSearch.CacheResults = false;
                 deSearch.SearchScope = SearchScope.Subtree;
 
@@ -157,7 +155,6 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                 deSearch.SearchRoot = directoryEntry;
                 deSearch.Filter = "(objectClass=*)";
                 deSearch.PropertiesToLoad.Add("cn");
-                deSearch.Asynchronous = false;
                 deSearch.CacheResults = false;
                 deSearch.SearchScope = SearchScope.Base;
 
@@ -200,7 +197,6 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                 string filterUserName = escapeFilterValue(userName);
                 deSearch.Filter = "(&(objectClass=dominoPerson)(|(cn=" + filterUserName + ")(uid=" + filterUserName + ")(mail=" + filterUserName + ")))";
                 deSearch.PropertiesToLoad.Add("cn");
-                deSearch.Asynchronous = false;
                 deSearch.CacheResults = false;
                 deSearch.SearchScope = SearchScope.Subtree;
 

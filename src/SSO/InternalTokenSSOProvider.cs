@@ -13,8 +13,8 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
 {
     public class InternalTokenSSOProvider : ISSOProvider
     {
-        private const string _myPublicKey = "<RSAKeyValue><Modulus>8yr0G+0OB99OlkXCTG2myTbzWdTTDCoVhAT7qNZpz5sFZwOYm9IpoMb/PvPK+oyOBq8EGuHDflS2ZTclD3gocNh5bzsuuHZOsflwbYU6H9lWGPrBNf+OQlou8D8RrDcNWjAidJN7V/Fom8sIYztpFyTHoFUkPnwCoxnk9BVfiK8=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-        private const string _myPrivateKey = "RSA_PRIVATE_KEY_XML_PLACEHOLDER";
+        private const string _myPublicKey = "<RSAKeyValue><Modulus>jHdER+3v0U4ZXZeINVS+kaAjI62oZmNFxFtkZ7PIow1SfkyDvxohhRmXGvwdHXB6ca2296KNrXsXDRp4mqsZo3Mo7Vb7H7jd9L3R1fuL2iKqb0riVAavxWRn0XOrWCuPPycdLTOqkaNdsebyeUeazIFE3pBrEIA0Dl7asLnO5+E=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        private const string _myPrivateKey = "<RSAKeyValue><Modulus>jHdER+3v0U4ZXZeINVS+kaAjI62oZmNFxFtkZ7PIow1SfkyDvxohhRmXGvwdHXB6ca2296KNrXsXDRp4mqsZo3Mo7Vb7H7jd9L3R1fuL2iKqb0riVAavxWRn0XOrWCuPPycdLTOqkaNdsebyeUeazIFE3pBrEIA0Dl7asLnO5+E=</Modulus><Exponent>AQAB</Exponent><P>3qcr4Zgc1OHT6UHDyKEbEw8X90IecaIjWfxKUmT636ZBZh5pfGz555BCvjjly/djl1zji81LsgNiCPno3XGXKQ==</P><Q>oYDs9zNtP3Xg1wF5XQKc08Uw7IsIhv2q8bHiKOdN3qcSQtWzzKNb5N16diKLQj0H5vP3tXLFDntOEf0tDWz5+Q==</Q><DP>R8sHrzppMYuP1QrLoomwPTkEtUmwn1t0orNjE6ZT7oGhXNg5k1FgU3aEzulxz475ofjltlKAMeo9Vj+fAqh54Q==</DP><DQ>CAELvXSfBXYiHoXELgfjHdu4AQEi+w23WyMlwkE0asR88zMEJjAybbVMTG6J2E6OBbQxopx9h6o0xE933CJ6gQ==</DQ><InverseQ>xJK2wBC8uGzBtOobCyULUXHwmPHJueSo3aEq6ByoVN8+nw9k4ytJqHe/rhZCo7aWelbeSxI9QwZVrgbIWMFeGw==</InverseQ><D>Yq2GsmFdEFUlTLKfZZfbKMKu7OmaXBNxd7gcmR2b3bAGO+PUyfO5iJ+pn7NtYLkby7CV0PHJRg4q63GlOELrBvKHqr/a/e1OwrWF76iWIzaWAvR30+cFIDmmcVZqsZO3s5A1mJDfORqOCAFOSODKI2zHr2t2caRj7Y0T4DVwcgE=</D></RSAKeyValue>";
 
         private const string _myParamName = "ssoParam";
 

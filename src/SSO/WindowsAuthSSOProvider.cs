@@ -15,8 +15,8 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
 {
     public class WindowsAuthSSOProvider : ISSOProvider
     {
-        private const string _privateKey = "RSA_PRIVATE_KEY_XML_PLACEHOLDER";
-        private const string _publicKey = "<RSAKeyValue><Modulus>v/l3IeJGDGQnEJt1KTI7tW3tJ6XBF+dMP3CxDmb+N4vo4w3Eyn6E67NZEeoNd7iV8KlTn1wIRJOxptj2cSvI95Ng6HL8fI+Y/0mdFGOA6ZIkSF5lrccaQTX0v07c47teHgkQ4f6oWZ42xNBr/uS28sxeVtZKA8ovdQbr5dIfo7c=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        private const string _privateKey = "<RSAKeyValue><Modulus>rtvH9Tpjdq6L7OO1mTEcW7efdNM306AgA7cJy3TTW1YMgBbeAxkY3T/UQZhabUknaoBJ3C4bHZcPtzqOyk9XHok1hyDbywRGxBJ0zwi6cP1eyv/tFrrSFYdGwkJTv9hrUqTjsajRCE7n+hJiZuE1zu9Etti3ggNAhaiO04jAqfc=</Modulus><Exponent>AQAB</Exponent><P>/T8Y3ojEEZZDczOi6yhrVo+t7tcExxmuJtBMVbxZVPbOg4laEk20O8N56OhJDz+ff4dZlH4GB/PZ5h4JlG/CzQ==</P><Q>sMJ+Z3JTSWpf5jFSWaWAxpReGOGRgiVgpwJPrftpE5LCDLK5d7ELcBTGqB+UIIcvQX91M+wZrmeGOjy4zo2H0w==</Q><DP>BAXJjldbze+2GJFcaCHXOqPDnoSZ1dPJmWI7pCz+ukPFWf+Hh7zmPQDI4fM2neBj1zG+MYai7+NmtaoKeuofjQ==</DP><DQ>PsGO52NrtpER40R3nGRqSBa9IdBUPQTQP/tOFtNABzb/tkpuFtTA3tZBgcdUbAgS+woprnmQ1J7kxSBx7MPLCQ==</DQ><InverseQ>GYbfxzvY46+616bmx8/lxp1t9ksBpU2X9iSAl2EAfhugx4kqTGh4Pk/IHApXEJLwrzlXkU9Z2YgM9uOY9jbi8g==</InverseQ><D>Rz5I9EN77wki/buxa980nLHuCB1e65ycLqdPGFRbISWoJjAq+LwrA0pUYv1+KnTZ2Gy4qzsl1SKNRqxXLVqyNZGiUaGuV8UqS37bVHCdV248wT5DtemQa/b3ufVcfSAurXLY8HXCW9IEQCLSDrP6c+pjUsABp4GJA4fBHxNxzNE=</D></RSAKeyValue>";
+        private const string _publicKey = "<RSAKeyValue><Modulus>rtvH9Tpjdq6L7OO1mTEcW7efdNM306AgA7cJy3TTW1YMgBbeAxkY3T/UQZhabUknaoBJ3C4bHZcPtzqOyk9XHok1hyDbywRGxBJ0zwi6cP1eyv/tFrrSFYdGwkJTv9hrUqTjsajRCE7n+hJiZuE1zu9Etti3ggNAhaiO04jAqfc=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         public IServerProcessResult ProcessCommonRequest(Dictionary<string,string> requestParameters)
         {
             throw new NotSupportedException();
