@@ -93,7 +93,7 @@ public class LdapLoginTests : IClassFixture<Slapd>
     {
         var wrong = Login("OpenLDAP", "Alice", "wrong");
         Assert.False(wrong.Success);
-        Assert.False(string.IsNullOrEmpty(wrong.ErrorMessage));
+        Assert.Equal("Invalid Credentials", wrong.ErrorMessage);
         Assert.Equal("帐号不存在", Login("OpenLDAP", "nobody", "x").ErrorMessage);
         Assert.Equal("密码不能为空", Login("OpenLDAP", "Alice", "").ErrorMessage);
         Assert.Equal("用户表中没有当前登录名 ghost 对应的用户。", Login("OpenLDAP", "ghost", "ghost-pwd").ErrorMessage);
