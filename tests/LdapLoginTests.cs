@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -9,6 +11,21 @@ using VALRELIO.Services.Identification.Server.Manager;
 using VALRELIO.Services.Identification.Server.Provider.Identify;
 using VALRELIO.Services.Identification.User;
 using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("LdapLast", "Tests")]
+
+/// <summary>
+/// Runs the LDAP logins last. When System.DirectoryServices closes a bound connection under Mono, its reader thread
+/// may die of an ObjectDisposedException, and that unhandled exception disposes MemoryCache.Default for the tests after it.
+/// </summary>
+public class LdapLast : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+    {
+        return testCollections.OrderBy(collection => collection.DisplayName.EndsWith(nameof(LdapLoginTests)));
+    }
+}
 
 /// <summary>
 /// Debian's slapd on a free loopback port, loaded from ldap/slapd.conf and ldap/users.ldif.
