@@ -21,7 +21,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.AdditionalCode
 
         public bool ValidateAdditionalCode(AddCodeObject addCodeInfo)
         {
-            return true;
+            return addCodeInfo.AddCode == GenerateAdditionalCode(null, null).AddCode;
         }
 
         public void DropAdditionalCode(string codeIndex)

@@ -30,12 +30,8 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
 
         private bool _ssoParamExistsInCache(string ssoParamValue)
         {
-            var result = MemoryCache.Default.Contains(ssoParamValue);
+            var result = MemoryCache.Default.Remove(ssoParamValue) != null;
 
-            if (result)
-            {
-                MemoryCache.Default.Remove(ssoParamValue);
-            }
             return result;
         }
 

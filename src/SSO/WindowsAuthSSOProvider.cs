@@ -46,15 +46,15 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
         {
             try
             {
-                System.Security.Cryptography.RSACryptoServiceProvider RSA = new System.Security.Cryptography.RSACryptoServiceProvider();
+                using (System.Security.Cryptography.RSACryptoServiceProvider RSA = new System.Security.Cryptography.RSACryptoServiceProvider())
+                {
+                    byte[] cipherbytes = _hexStr2ByteArr(S);
 
+                    RSA.FromXmlString(_privateKey);
+                    byte[] plainbytes = RSA.Decrypt(cipherbytes, false);
 
-                byte[] cipherbytes = _hexStr2ByteArr(S);
-
-                RSA.FromXmlString(_privateKey);
-                byte[] plainbytes = RSA.Decrypt(cipherbytes, false);
-
-                return System.Text.Encoding.UTF8.GetString(plainbytes);
+                    return System.Text.Encoding.UTF8.GetString(plainbytes);
+                }
             }
             catch (Exception ex)
             {
