@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Xml;
 using System.Runtime.Caching;
 using VALRELIO.Services.Identification.Server.Manager;
@@ -47,7 +46,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
         /// <param name="sessionID">服务器产生的会话ID</param>
         /// <param name="step">该步骤的代码，这是服务器身份提供程序定义的。</param>
         /// <returns>身份一步验证的结果。</returns>
-        public VALRELIO.Services.Identification.Server.Identify.ServerIdentifyStepResult ProcessClientData(XmlNode clientData, string sessionID, string step, string providerType)
+        public ServerIdentifyStepResult ProcessClientData(XmlNode clientData, string sessionID, string step, string providerType)
         {
             var result = new ServerIdentifyStepResult();
 
@@ -58,12 +57,12 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                 string password = string.Empty;
                 XmlNode inputNode = clientData.SelectSingleNode("inputs");
                 XmlNode configNode = ServerManager.Providers.IdentifyProviderList[providerType].ConfigXmlNode;
-                string userNameField = string.Empty;
-                string passwrodField = string.Empty;
+                string passwordField = string.Empty;
+                string encoderName = string.Empty;
                 if (configNode != null)
                 {
-                    userNameField = configNode.Attributes["passwordFieldInUserDetail"].Value;
-                    passwrodField = configNode.Attributes["encoderName"].Value;
+                    passwordField = configNode.Attributes["passwordFieldInUserDetail"].Value;
+                    encoderName = configNode.Attributes["encoderName"].Value;
                 }
 
                 if (inputNode != null)
@@ -84,7 +83,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                     }
                 }
 
-                object user = ServerManager.Users[userName];
+                IUserData user = ServerManager.Users[userName] as IUserData;
 
                 if (user == null)
                 {
@@ -94,13 +93,13 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                 }
                 else
                 {
-                    string intPwd = ((Dictionary<string, string>)(user as IUserData).UserDetails)[userNameField];
-                    string pwd = ServerManager.Providers.PasswordEncoderList[passwrodField].EncodePassword(password, user as IUserData, "");
+                    string storedPassword = user.UserDetails[passwordField];
+                    string encodedPassword = ServerManager.Providers.PasswordEncoderList[encoderName].EncodePassword(password, user, "");
 
-                    if (string.Compare(pwd, intPwd, true) == 0)
+                    if (string.Compare(encodedPassword, storedPassword, true) == 0)
                     {
                         result.Credential = userName;
-                        result.ResultUser = user as IUserData;
+                        result.ResultUser = user;
                         result.Success = true;
                         result.NextStepIndex = "2";
                     }
@@ -113,8 +112,8 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             }
             else if (step == "2")
             {
-                string username = string.Empty;
-                string strIdentityCode = string.Empty;
+                string idCardNo = string.Empty;
+                string cachedIdCardNo = string.Empty;
                 XmlNode inputNode = clientData.SelectSingleNode("inputs");
                 if (inputNode != null)
                 {
@@ -125,7 +124,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                             if (cnode.Attributes["id"].Value == "username" || cnode.Attributes["id"].Value == "IDCard")
                             {
                                 if (cnode.Attributes["value"] == null) { break; }
-                                username = cnode.Attributes["value"].Value;
+                                idCardNo = cnode.Attributes["value"].Value;
                                 break;
                             }
                         }
@@ -136,16 +135,16 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                         IUserData cachedUser = _getUserDataFromCache(sessionID);
                         if (cachedUser != null)
                         {
-                            var cachedDetails = cachedUser.UserDetails as Dictionary<string, string>;
+                            var cachedDetails = cachedUser.UserDetails;
                             if (cachedDetails != null && cachedDetails.ContainsKey("UserIDCardNo"))
                             {
-                                strIdentityCode = cachedDetails["UserIDCardNo"];
+                                cachedIdCardNo = cachedDetails["UserIDCardNo"];
                             }
                         }
                     }
                 }
 
-                if (username.Length >= 15)
+                if (idCardNo.Length >= 15)
                 {
                     result.Success = false;
                     result.Finished = false;
@@ -154,7 +153,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                         result.ResultUser = _getUserDataFromCache(sessionID);
                         if (result.ResultUser != null)
                         {
-                            if (!string.IsNullOrEmpty(strIdentityCode) && string.Equals(username, strIdentityCode, StringComparison.OrdinalIgnoreCase))
+                            if (!string.IsNullOrEmpty(cachedIdCardNo) && string.Equals(idCardNo, cachedIdCardNo, StringComparison.OrdinalIgnoreCase))
                             {
                                 result.Success = true;
                                 result.NextStepIndex = "afterFinishAllStep";
@@ -214,7 +213,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             return result;
         }
 
-        public void ProcessInputNodeSchema(System.Xml.XmlNode tempInputNode, string providerID, string step, string sessionID, int langID, string clientTag)
+        public void ProcessInputNodeSchema(XmlNode tempInputNode, string providerID, string step, string sessionID, int langID, string clientTag)
         {
             //什么都不用做
         }
