@@ -10,10 +10,10 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
     {
         private LDAPHelper() { }
 
-        private static LDAPHelper _instacne = new LDAPHelper();
-        public static LDAPHelper Instacne
+        private static LDAPHelper _instance = new LDAPHelper();
+        public static LDAPHelper Instance
         {
-            get { return LDAPHelper._instacne; }
+            get { return LDAPHelper._instance; }
         }
 
         private static string escapeFilterValue(string value)
@@ -40,8 +40,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
 
         private bool verifyUser_WindowsAD(string host, string domain, string userName, string password, string userNameProperty, string userObjectClass, out string messages)
         {
-            string hostPath = string.Format("{0}", host);
-            DirectoryEntry directoryEntry = new DirectoryEntry(hostPath);
+            DirectoryEntry directoryEntry = new DirectoryEntry(host);
             DirectorySearcher deSearch = new DirectorySearcher();
             try
             {
@@ -82,7 +81,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             }
         }
 
-        private string openLadp_FindUserPath(string host, string domain, string userName, string userNameProperty, string userObjectClass, out string userCN, out string mssages)
+        private string openLdap_FindUserPath(string host, string domain, string userName, string userNameProperty, string userObjectClass, out string userCN, out string messages)
         {
             userCN = string.Empty;
             if (string.IsNullOrEmpty(userNameProperty))
@@ -94,7 +93,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             DirectorySearcher deSearch = new DirectorySearcher();
             try
             {
-                directoryEntry.AuthenticationType = System.DirectoryServices.AuthenticationTypes.None;
+                directoryEntry.AuthenticationType = AuthenticationTypes.None;
                 deSearch.SearchRoot = directoryEntry;
                 deSearch.Filter = string.Format("(&(objectClass={0})({1}={2}))", userObjectClass, userNameProperty, escapeFilterValue(userName));
                 deSearch.PropertiesToLoad.Add("cn");
@@ -107,18 +106,18 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                     results = deSearch.FindOne();
                     if (results == null)
                     {
-                        mssages = "帐号不存在";
+                        messages = "帐号不存在";
                         return null;
                     }
                     userCN = results.Properties["cn"][0].ToString();
-                    mssages = null;
+                    messages = null;
                     string prefix = host;
                     if (!prefix.EndsWith("/")) prefix += "/";
                     return results.Path.Substring(prefix.Length, results.Path.Length - prefix.Length);
                 }
                 catch (Exception ex)
                 {
-                    mssages = ex.Message;
+                    messages = ex.Message;
                     return null;
                 }
             }
@@ -130,10 +129,10 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             }
         }
 
-        private bool verifyUser_OpenLDAP(string host, string domain, string userName, string password, string userNameProperty, string userObjectClass, out string mssages)
+        private bool verifyUser_OpenLDAP(string host, string domain, string userName, string password, string userNameProperty, string userObjectClass, out string messages)
         {
             string userCN = string.Empty;
-            string userPath = openLadp_FindUserPath(host, domain, userName, userNameProperty, userObjectClass, out userCN, out mssages);
+            string userPath = openLdap_FindUserPath(host, domain, userName, userNameProperty, userObjectClass, out userCN, out messages);
 
             if (string.IsNullOrEmpty(userPath))
             {
@@ -151,7 +150,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             {
                 directoryEntry.Username = userPath;
                 directoryEntry.Password = password;
-                directoryEntry.AuthenticationType = System.DirectoryServices.AuthenticationTypes.None;
+                directoryEntry.AuthenticationType = AuthenticationTypes.None;
                 deSearch.SearchRoot = directoryEntry;
                 deSearch.Filter = "(objectClass=*)";
                 deSearch.PropertiesToLoad.Add("cn");
@@ -161,11 +160,11 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                 try
                 {
                     deSearch.FindOne(); // authentication happens here.
-                    mssages = userCN;
+                    messages = userCN;
                 }
                 catch (Exception ex)
                 {
-                    mssages = ex.Message;
+                    messages = ex.Message;
                     return false;
                 }
 
@@ -179,20 +178,19 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             }
         }
 
-        private bool verifyUser_DominoLDAP(string host, string domain, string userName, string password, string userNameProperty, string userObjectClass, out string mssages)
+        private bool verifyUser_DominoLDAP(string host, string domain, string userName, string password, string userNameProperty, string userObjectClass, out string messages)
         {
             if (string.IsNullOrEmpty(userNameProperty))
             {
                 userNameProperty = "uid";
             }
-            string hostDomain = host;
-            DirectoryEntry directoryEntry = new DirectoryEntry(hostDomain);
+            DirectoryEntry directoryEntry = new DirectoryEntry(host);
             DirectorySearcher deSearch = new DirectorySearcher();
             try
             {
                 directoryEntry.Username = userName;
                 directoryEntry.Password = password;
-                directoryEntry.AuthenticationType = System.DirectoryServices.AuthenticationTypes.None;
+                directoryEntry.AuthenticationType = AuthenticationTypes.None;
                 deSearch.SearchRoot = directoryEntry;
                 string filterUserName = escapeFilterValue(userName);
                 deSearch.Filter = "(&(objectClass=dominoPerson)(|(cn=" + filterUserName + ")(uid=" + filterUserName + ")(mail=" + filterUserName + ")))";
@@ -207,13 +205,13 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
                 }
                 catch (Exception ex)
                 {
-                    mssages = ex.Message;
+                    messages = ex.Message;
                     return false;
                 }
-                mssages = "";
+                messages = "";
                 if (results != null && results.Properties.Contains("cn"))
                 {
-                    mssages = results.Properties["cn"][0].ToString();
+                    messages = results.Properties["cn"][0].ToString();
                 }
 
                 return true;

@@ -14,7 +14,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
     /// </summary>
     public class LDAPIdentifyProvider : IIdentifyProvider
     {
-        public ServerIdentifyStepResult ProcessClientData(System.Xml.XmlNode clientData, string sessionID, string step, string providerType)
+        public ServerIdentifyStepResult ProcessClientData(XmlNode clientData, string sessionID, string step, string providerType)
         {
             ServerIdentifyStepResult result = new ServerIdentifyStepResult();
 
@@ -43,14 +43,14 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             XmlNode config = ServerManager.Providers.IdentifyProviderList[providerType].ConfigXmlNode;
 
             string messages = string.Empty;
-            if (LDAPHelper.Instacne.VerifyUser(config, userName, password, out messages))
+            if (LDAPHelper.Instance.VerifyUser(config, userName, password, out messages))
             {
                 result.Success = true;
-                if (VALRELIO.Services.Identification.Server.Manager.ServerManager.Config.UserCodeCaseInsensitive)
+                if (ServerManager.Config.UserCodeCaseInsensitive)
                 {
                     userName = userName.ToLower();
                 }
-                if (VALRELIO.Services.Identification.Server.Manager.ServerManager.Users.Contains(userName))
+                if (ServerManager.Users.Contains(userName))
                 {
                     result.ResultUser = ServerManager.Users[userName] as IUserData;
                     result.Finished = true;
