@@ -66,7 +66,7 @@ public class WindowsAuthSsoTests
     /// <summary>The cookie that the server's Windows/WindowsAuth.aspx page sets, made with the provider's own key.</summary>
     string Cookie(DateTime time, string domainAndUser)
     {
-        MethodInfo encrypt = typeof(WindowsAuthSSOProvider).GetMethod("_enctyptString", BindingFlags.NonPublic | BindingFlags.Instance);
+        MethodInfo encrypt = typeof(WindowsAuthSSOProvider).GetMethod("_encryptString", BindingFlags.NonPublic | BindingFlags.Instance);
         return (string)encrypt.Invoke(_provider, new object[] { "app\\" + time.ToString() + "\\" + domainAndUser });
     }
 

@@ -30,9 +30,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
 
         private bool _ssoParamExistsInCache(string ssoParamValue)
         {
-            var result = MemoryCache.Default.Remove(ssoParamValue) != null;
-
-            return result;
+            return MemoryCache.Default.Remove(ssoParamValue) != null;
         }
 
         private string _encrypt(string token)
@@ -44,10 +42,9 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
 
         private string _decrypt(string cipherText,ref bool existsInCache)
         {
-            var cipherText2 = cipherText.Replace(" ", "+");
-            existsInCache = _ssoParamExistsInCache(cipherText2);
-            var decryptString = RSA.RSADecryptLongString2(cipherText2, _myPrivateKey);
-            return decryptString;
+            var base64CipherText = cipherText.Replace(" ", "+");
+            existsInCache = _ssoParamExistsInCache(base64CipherText);
+            return RSA.RSADecryptLongString2(base64CipherText, _myPrivateKey);
         }
 
         public IServerProcessResult ProcessCommonRequest(Dictionary<string,string> requestParameters)
@@ -73,9 +70,9 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
             var tokenID = "";
             try
             {
-                var decryptedSsoParam = false;
-                tokenID = _decrypt(ssoParam,ref decryptedSsoParam);
-                if (!decryptedSsoParam)
+                var existsInCache = false;
+                tokenID = _decrypt(ssoParam,ref existsInCache);
+                if (!existsInCache)
                 {
                     result.ErrorMessage = "SSO 凭证已失效";
                     return result;

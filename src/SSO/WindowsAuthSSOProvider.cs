@@ -25,35 +25,33 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
         private static byte[] _hexStr2ByteArr(string strIn)
         {
 
-            char[] achrTemp = strIn.ToCharArray();
-            int byteLen = achrTemp.Length;
+            char[] chars = strIn.ToCharArray();
+            int byteLen = chars.Length;
 
             byte[] result = new byte[byteLen / 2];
 
             for (int i = 0; i < byteLen; i += 2)
             {
-                String strTemp = new String(achrTemp, i, 2);
+                string hexByte = new string(chars, i, 2);
 
-                int intValue = i / 2;
-
-                result[intValue] = byte.Parse(strTemp, System.Globalization.NumberStyles.HexNumber);
+                result[i / 2] = byte.Parse(hexByte, System.Globalization.NumberStyles.HexNumber);
             }
 
             return result;
         }
 
-        private string _dectyptString(string S)
+        private string _decryptString(string cipherText)
         {
             try
             {
-                using (System.Security.Cryptography.RSACryptoServiceProvider RSA = new System.Security.Cryptography.RSACryptoServiceProvider())
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
                 {
-                    byte[] cipherbytes = _hexStr2ByteArr(S);
+                    byte[] cipherbytes = _hexStr2ByteArr(cipherText);
 
-                    RSA.FromXmlString(_privateKey);
-                    byte[] plainbytes = RSA.Decrypt(cipherbytes, false);
+                    rsa.FromXmlString(_privateKey);
+                    byte[] plainbytes = rsa.Decrypt(cipherbytes, false);
 
-                    return System.Text.Encoding.UTF8.GetString(plainbytes);
+                    return Encoding.UTF8.GetString(plainbytes);
                 }
             }
             catch (Exception ex)
@@ -62,15 +60,15 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
             }
         }
 
-        private string _enctyptString(string S)
+        private string _encryptString(string plainText)
         {
 
-            System.Security.Cryptography.RSACryptoServiceProvider RSA = new System.Security.Cryptography.RSACryptoServiceProvider();
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 
-            RSA.FromXmlString(_publicKey); //加载公钥
-            byte[] data = System.Text.Encoding.UTF8.GetBytes(S); //待加密字符 在加编码时使用的是哪种编码格式，在解码时就要使用相应的编码格式
+            rsa.FromXmlString(_publicKey); //加载公钥
+            byte[] data = Encoding.UTF8.GetBytes(plainText); //待加密字符 在加编码时使用的是哪种编码格式，在解码时就要使用相应的编码格式
 
-            byte[] cipherbytes = RSA.Encrypt(data, false); //加密
+            byte[] cipherbytes = rsa.Encrypt(data, false); //加密
             string cipherstring = "";
             for (int i = 0; i < cipherbytes.Length; i++)
             {
@@ -85,7 +83,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
             HttpCookie authCookie = request.Cookies["VALRELIO_Identification_WinAuth"];
             if (authCookie != null && !string.IsNullOrEmpty(authCookie.Value))
             {
-                string rawValue = _dectyptString(authCookie.Value);
+                string rawValue = _decryptString(authCookie.Value);
                 if (!string.IsNullOrEmpty(rawValue))
                 {
                     string[] vals = rawValue.Split('\\');
@@ -187,9 +185,9 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
         {
             //检查Windows身份是否有效
 
-            string isFromWinAuthPage = request["WindowsAuthSso"] == null ? string.Empty : request["WindowsAuthSso"];
+            string winAuthPageResult = request["WindowsAuthSso"] == null ? string.Empty : request["WindowsAuthSso"];
             bool ssoForceWinAuth = (request["ssoForce"] == null ? string.Empty : request["ssoForce"]) == "1";
-            if (isFromWinAuthPage == "success")
+            if (winAuthPageResult == "success")
             {
                 var userDomain = this.GetValrelioSSOWindowsAuthUserNameFromCookie(request, response);
                 if (!string.IsNullOrEmpty(userDomain))
@@ -201,7 +199,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.SSO
                     }
                 }
             }
-            else if (isFromWinAuthPage == "fail")
+            else if (winAuthPageResult == "fail")
             {
                 //跳过Windows域认证失效之后的处理
                 if (!_isForceWindowsAuth())
