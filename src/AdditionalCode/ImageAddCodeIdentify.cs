@@ -30,7 +30,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.AdditionalCode
         {
             AddCodeObject result = new AddCodeObject();
 
-            result.CodeIndex = System.Guid.NewGuid().ToString().Replace("-", string.Empty);
+            result.CodeIndex = Guid.NewGuid().ToString().Replace("-", string.Empty);
             string code = RndNum(4);
             if (!string.IsNullOrEmpty(tag))
             {
@@ -101,9 +101,9 @@ namespace VALRELIO.Services.Identification.Server.Provider.AdditionalCode
 
         public void ProcessXmlNodeAndGenerateAdditionalCode(XmlNode tempAddCodeInputNode, IUserData user, string step, string sessionID, int langID, string clientTag)
         {
-            AddCodeObject tag = GenerateAdditionalCode(user, clientTag);
-            tempAddCodeInputNode.Attributes["codeIndex"].Value = tag.CodeIndex;
-            tempAddCodeInputNode.Attributes["imageBase64"].Value = tag.ImageBase64;
+            AddCodeObject addCode = GenerateAdditionalCode(user, clientTag);
+            tempAddCodeInputNode.Attributes["codeIndex"].Value = addCode.CodeIndex;
+            tempAddCodeInputNode.Attributes["imageBase64"].Value = addCode.ImageBase64;
         }
 
         public void ProcessGetAddCodeImageStream(HttpContext context)
@@ -113,8 +113,8 @@ namespace VALRELIO.Services.Identification.Server.Provider.AdditionalCode
                 object obj = MemoryCache.Default.Get(context.Request["codeIndex"]);
                 if (obj != null)
                 {
-                    string s = obj.ToString();
-                    Bitmap image = ImageCreator.CreateAddCodeImage(true, s);
+                    string code = obj.ToString();
+                    Bitmap image = ImageCreator.CreateAddCodeImage(true, code);
                     MemoryStream ms = new MemoryStream();
                     image.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
                     //把当前图片对象占用的所有资源释放

@@ -20,20 +20,18 @@ namespace VALRELIO.Services.Identification.Server.Provider.DataSource
             {
                 if (_userCodeCaseInsensitive != null)
                 {
-                    return (bool)_userCodeCaseInsensitive;
+                    return _userCodeCaseInsensitive.Value;
                 }
                 else
                 {
-                    bool result = ServerManager.Config.UserCodeCaseInsensitive;
-                    return result;
+                    return ServerManager.Config.UserCodeCaseInsensitive;
                 }
             }
         }
 
         private string _getHashTableKey(IUserData user)
         {
-            string result = this.UserCodeCaseInsensitive ? user.UserCode.ToLower() : user.UserCode;
-            return result;
+            return this.UserCodeCaseInsensitive ? user.UserCode.ToLower() : user.UserCode;
         }
 
         public void ProcessAddUserList(Hashtable userTable, List<IUserData> userList)
