@@ -48,7 +48,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
         /// <param name="sessionID">服务器产生的会话ID</param>
         /// <param name="step">该步骤的代码，这是服务器身份提供程序定义的。</param>
         /// <returns>身份一步验证的结果。</returns>
-        public VALRELIO.Services.Identification.Server.Identify.ServerIdentifyStepResult ProcessClientData(XmlNode clientData, string sessionID, string step, string providerType)
+        public ServerIdentifyStepResult ProcessClientData(XmlNode clientData, string sessionID, string step, string providerType)
         {
             var result = new ServerIdentifyStepResult();
 
@@ -207,7 +207,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.Identify
             return result;
         }
 
-        public void ProcessInputNodeSchema(System.Xml.XmlNode tempInputNode, string providerID, string step, string sessionID, int langID, string clientTag)
+        public void ProcessInputNodeSchema(XmlNode tempInputNode, string providerID, string step, string sessionID, int langID, string clientTag)
         {
             //什么都不用做
         }

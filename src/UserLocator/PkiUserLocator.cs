@@ -8,7 +8,7 @@ namespace VALRELIO.Services.Identification.Server.Provider.UserLocator
 {
     public class PkiUserLocator : IUserLocator
     {
-        public VALRELIO.Services.Identification.User.IUserData Locate(string identityCredential)
+        public IUserData Locate(string identityCredential)
         {
             throw new NotSupportedException();
         }
